@@ -185,17 +185,19 @@ namespace Org.Melrotor.MelrotorSign.PluginTheme
             path += "\\configuration.xml";
 
             // The parsed file is cached in a static field for the whole process, so later edits to
-            // configuration.xml are not seen until restart; if Load throws, the field stays
-            // holding an empty document and later calls find no nodes instead of retrying.
+            // configuration.xml are not seen until restart; a failed Load caches nothing, so the
+            // next call retries.
             if (contentXML == null)
             {
-                contentXML = new XmlDocument();
+                XmlDocument doc = new XmlDocument();
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.IgnoreWhitespace = true;
                 XmlParserContext pc = new XmlParserContext(null, null, "", XmlSpace.Preserve);
-                // The reader is never disposed, so the file handle is left open.
-                XmlReader reader = XmlReader.Create(path, settings, pc);
-                contentXML.Load(reader);
+                using (XmlReader reader = XmlReader.Create(path, settings, pc))
+                {
+                    doc.Load(reader);
+                }
+                contentXML = doc;
             }
 
             XmlNamespaceManager nm = new XmlNamespaceManager(contentXML.NameTable);
