@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
+using Org.Melrotor.MelrotorSign.API_verificacion.XAdES;
 using Org.Melrotor.MelrotorSign.PluginBase;
 using Delegates = Org.Melrotor.MelrotorSign.PluginBase.Delegates;
 
@@ -13,10 +15,19 @@ static class Program
     {
         switch (args.Length > 0 ? args[0] : "")
         {
+            case "verify" when args.Length == 2: Verify(args[1]); return 0;
             case "plugin" when args.Length == 2: Plugin(args[1]); return 0;
         }
-        Console.Error.WriteLine("usage: plugin <PluginTheme.dll>");
+        Console.Error.WriteLine("usage: verify <file.xml> | plugin <PluginTheme.dll>");
         return 2;
+    }
+
+    static void Verify(string file)
+    {
+        var doc = new XmlDocument { PreserveWhitespace = true };
+        doc.Load(file);
+        foreach (XmlElement reference in doc.GetElementsByTagName("Reference", "http://www.w3.org/2000/09/xmldsig#"))
+            Console.WriteLine(reference.GetAttribute("URI") + ": " + new XMLReference(reference).verify());
     }
 
     static void Plugin(string dll)
