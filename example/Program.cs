@@ -5,7 +5,10 @@ using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
+using Org.Melrotor.MelrotorSign.API_Firma;
+using Org.Melrotor.MelrotorSign.API_Firma.Crypto;
 using Org.Melrotor.MelrotorSign.API_verificacion.XAdES;
+using Org.Melrotor.MelrotorSign.MelrotorCrypto;
 using Org.Melrotor.MelrotorSign.PluginBase;
 using Delegates = Org.Melrotor.MelrotorSign.PluginBase.Delegates;
 
@@ -15,11 +18,36 @@ static class Program
     {
         switch (args.Length > 0 ? args[0] : "")
         {
+            case "sign" when args.Length == 4 || args.Length == 5: return Sign(args);
             case "verify" when args.Length == 2: Verify(args[1]); return 0;
             case "plugin" when args.Length == 2: Plugin(args[1]); return 0;
         }
-        Console.Error.WriteLine("usage: verify <file.xml> | plugin <PluginTheme.dll>");
+        Console.Error.WriteLine("usage: sign <in.pdf> <cert.p12> <password> [tsa-url] | verify <file.xml> | plugin <PluginTheme.dll>");
         return 2;
+    }
+
+    static SignConfig Config()
+    {
+        var sign = new SignConfig();
+        sign.changeStatusDel = (file, st, info) => Console.WriteLine(file + ": " + st + (info == null ? "" : " (" + info + ")"));
+        return sign;
+    }
+
+    static int Report(ResultDetailed rd, SignConfig sign, string pdf)
+    {
+        Console.WriteLine("result: " + rd.result + (rd.info == null ? "" : " (" + rd.info + ")"));
+        Console.WriteLine("output: " + sign.genericConfig.modoDeSalida.getPathSalida(pdf, sign));
+        return rd.result == ResultDetailed.Result.OK ? 0 : 1;
+    }
+
+    static int Sign(string[] args)
+    {
+        SignConfig sign = Config();
+        sign.certConfig.mgr = new CertificateManager(args[2], args[3]);
+        sign.pdfConfig.showStampSign = true;
+        sign.pdfConfig.reason = "Example signature";
+        sign.pdfConfig.location = "Example";
+        return Report(new PDFSignatureEngine().DoSignatureToFile(sign, new DataToSign(args[1])), sign, args[1]);
     }
 
     static void Verify(string file)

@@ -8,8 +8,6 @@ using Org.BouncyCastle.Cms;
 using Org.Melrotor.MelrotorSign.MelrotorCrypto;
 using Org.Melrotor.MelrotorSign.PKCS11_proxy;
 using Org.Melrotor.MelrotorSign.MelrotorCrypto.cms;
-using Org.Melrotor.MelrotorSign.PKCS11_proxy.Forms;
-using Org.Melrotor.MelrotorSign.API_Firma.Forms;
 
 namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
 {
@@ -57,8 +55,8 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
         private ResultDetailed DoSignatureToFile(SignConfig sign, DataToSign data, bool doTS)
         {
             // Most failures are caught below and come back as a FAIL result with a status update.
-            // Most handlers also erase the open output streams, so a partly written file is not
-            // left behind.
+            // Every failure after the output is opened erases the open output streams, so a
+            // partly written file is not left behind.
             try
             {
                 if (!doTS)
@@ -210,15 +208,17 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                     || certificationLevel == PdfSignatureAppearance.CERTIFIED_NO_CHANGES_ALLOWED)
                 {
                     sign.change_status(data.FileName, status.ERROR, Lang.getString("Certified PDF. These documents can't be modified."));
+                    data.outStreams.EraseAllOpen();
                     return new ResultDetailed(ResultDetailed.Result.FAIL, Lang.getString("Certified PDF. These documents can't be modified."));
                 }
 
                 // A /Perms dictionary holding /UR marks usage rights. Changing the file would
                 // invalidate them, so it is refused.
-                PdfDictionary perms = (PdfDictionary) iTextSharp.text.pdf.PdfReader.GetPdfObject(reader.Catalog.Get(PdfName.PERMS));
-                if (perms != null && perms.Get(PdfName.UR) != null)
+                PdfDictionary perms = (PdfDictionary) iTextSharp.text.pdf.PdfReader.GetPdfObject(reader.Catalog.Get(PdfName.Perms));
+                if (perms != null && perms.Get(PdfName.Ur) != null)
                 { 
                     sign.change_status(data.FileName, status.ERROR, Lang.getString("PDF with Usage Rights cannot be modified."));
+                    data.outStreams.EraseAllOpen();
                     return new ResultDetailed(ResultDetailed.Result.FAIL, Lang.getString("PDF with Usage Rights cannot be modified."));
                 }
 
@@ -473,7 +473,7 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                 appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
 
                 // Preparing security objects
-                PdfName filter = PdfName.ADOBE_PPKMS;
+                PdfName filter = PdfName.AdobePpkms;
                 PdfName subfilter = null;
 
                 bool pkcs7SHA1 = false;
@@ -493,11 +493,11 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                 {
                     if (pkcs7SHA1)
                     {
-                        subfilter = PdfName.ADBE_PKCS7_SHA1;
+                        subfilter = PdfName.AdbePkcs7Sha1;
                     }
                     else
                     {
-                        subfilter = PdfName.ADBE_PKCS7_DETACHED;
+                        subfilter = PdfName.AdbePkcs7Detached;
                     }
                 }
                 else
@@ -521,7 +521,7 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                 }
                 else
                 {
-                    dic.Name = PdfPKCS7.GetSubjectFields(sign.certConfig.mgr.GetCertificateBC()).GetField("CN");
+                    dic.Name = PdfPkcs7.GetSubjectFields(sign.certConfig.mgr.GetCertificateBC()).GetField("CN");
                 }
 
                 if (appearance.Reason != null)
@@ -541,7 +541,7 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
 
                 //What timestamp should we do if any
                 //We must do it in PreClose because in the last signature the hash must be recalculated
-                System.Collections.Hashtable exc = new System.Collections.Hashtable();
+                System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
                 // Headroom added for the chain. Using a TSA doubles the total, and the CAdES
                 // levels add room for revocation data.
                 if (!doTS)
@@ -564,7 +564,7 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
 
                 }
                 //We need to save more space for the signature
-                exc[PdfName.CONTENTS] = csize * 2 + 2;
+                exc[PdfName.Contents] = csize * 2 + 2;
                 // PreClose fixes the byte ranges. Any dictionary change made after this point
                 // would make the hash meaningless.
                 appearance.PreClose(exc);
@@ -638,12 +638,13 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                 if (outc.Length > csize)
                 {
                     sign.change_status(data.FileName, status.ERROR, Lang.getString("Signature buffer not big enough."));
+                    data.outStreams.EraseAllOpen();
                     return new ResultDetailed(ResultDetailed.Result.FAIL, Lang.getString("Signature buffer not big enough."));
                 }
 
                 // The unused tail of bout stays zero, which pads /Contents to its reserved length.
                 Array.Copy(outc, 0, bout, 0, outc.Length);
-                dic2.Put(PdfName.CONTENTS, new PdfString(bout).SetHexWriting(true));
+                dic2.Put(PdfName.Contents, new PdfString(bout).SetHexWriting(true));
                 appearance.Close(dic2);
 
                 Utils.tryClose(outfile);
@@ -693,6 +694,7 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                 if (ae.Message.Equals("PdfReader not opened with owner password"))
                 {
                     sign.change_status(data.FileName, status.ERROR, Lang.getString("Protected PDF failure."));
+                    data.outStreams.EraseAllOpen();
                     return new ResultDetailed(ResultDetailed.Result.FAIL, Lang.getString("Protected PDF failure."));
                 }
                 else
@@ -719,6 +721,7 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                 if (e.Message.Equals("Bad user Password"))
                 {
                     sign.change_status(data.FileName, status.ERROR, Lang.getString("Invalid PDF password."));
+                    data.outStreams.EraseAllOpen();
                     return new ResultDetailed(ResultDetailed.Result.FAIL, Lang.getString("Invalid PDF password."));
                 }
                 sign.change_status(data.FileName, status.ERROR);

@@ -1,0 +1,7 @@
+namespace Org.Melrotor.MelrotorSign.API_Firma
+{
+    public class GenericConfig
+    {
+        public ModoDeSalida modoDeSalida = new ModoDeSalida();
+    }
+}
