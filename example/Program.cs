@@ -19,10 +19,11 @@ static class Program
         switch (args.Length > 0 ? args[0] : "")
         {
             case "sign" when args.Length == 4 || args.Length == 5: return Sign(args);
+            case "timestamp" when args.Length == 3: return Timestamp(args[1], args[2]);
             case "verify" when args.Length == 2: Verify(args[1]); return 0;
             case "plugin" when args.Length == 2: Plugin(args[1]); return 0;
         }
-        Console.Error.WriteLine("usage: sign <in.pdf> <cert.p12> <password> [tsa-url] | verify <file.xml> | plugin <PluginTheme.dll>");
+        Console.Error.WriteLine("usage: sign <in.pdf> <cert.p12> <password> [tsa-url] | timestamp <in.pdf> <tsa-url> | verify <file.xml> | plugin <PluginTheme.dll>");
         return 2;
     }
 
@@ -47,7 +48,19 @@ static class Program
         sign.pdfConfig.showStampSign = true;
         sign.pdfConfig.reason = "Example signature";
         sign.pdfConfig.location = "Example";
+        if (args.Length == 5)
+        {
+            sign.timeStampConfig.useTS = true;
+            sign.timeStampConfig.url = args[4];
+        }
         return Report(new PDFSignatureEngine().DoSignatureToFile(sign, new DataToSign(args[1])), sign, args[1]);
+    }
+
+    static int Timestamp(string pdf, string url)
+    {
+        SignConfig sign = Config();
+        sign.timeStampConfig.url = url;
+        return Report(new PDFSignatureEngine().DoTimestampToFile(sign, new DataToSign(pdf)), sign, pdf);
     }
 
     static void Verify(string file)
