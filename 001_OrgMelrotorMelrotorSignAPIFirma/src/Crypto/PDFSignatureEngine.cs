@@ -197,6 +197,12 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                     }
                 }
 
+                // No attempt opened the file, or the prompt was cancelled or missing.
+                if (stp == null)
+                {
+                    throw new BadPasswordException(Lang.getString("Invalid PDF password."));
+                }
+
                 // Get the appearance object
                 iTextSharp.text.pdf.PdfSignatureAppearance appearance = stp.SignatureAppearance;
 
