@@ -76,9 +76,8 @@ namespace Org.Melrotor.MelrotorSign.PluginTheme
 
             string instLocation = Assembly.GetExecutingAssembly().Location;
 
-            string codebase = instLocation;
             // The folder holding this plugin's DLL is used, not the host's working directory.
-            codebase = Directory.GetParent(codebase).FullName;
+            string codebase = Directory.GetParent(instLocation).FullName;
 
             return codebase;
         }

@@ -483,10 +483,9 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                 PdfName subfilter = null;
 
                 bool pkcs7SHA1 = false;
-                String where = sign.signAlgorithm;
                 // The old adbe.pkcs7.sha1 form is possible only for NORMAL type with SHA1 signing,
                 // and only when the config asks for it.
-                if (!doTS && where == "SHA1" && sign.pdfConfig.Type == PdfConfig.PDFType.NORMAL)
+                if (!doTS && sign.signAlgorithm == "SHA1" && sign.pdfConfig.Type == PdfConfig.PDFType.NORMAL)
                 {
                     pkcs7SHA1 = sign.pdfConfig.pkcs7sha1;
                 }
@@ -594,7 +593,6 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                 // Using standard code
                 ResultDetailed myrd = null;
 
-                SignConfig pbSign = (SignConfig) sign.Clone();
                 // Set when attachDigestOnDetached is on, except in the sha1 mode. It is passed to
                 // the CMS engine as its pkcs1 argument.
                 bool pkcs1 = !pkcs7SHA1 && sign.pdfConfig.attachDigestOnDetached == true;
@@ -618,7 +616,7 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                     cse.SetPKCS11(this.pkcs11Control);
                     sd = cse.DoSignatureToCms(sign, partialData, out myrd, pkcs1);
 
-                    if ((ResultDetailed.Result) myrd != ResultDetailed.Result.FAIL)
+                    if (myrd != ResultDetailed.Result.FAIL)
                     {
                         lastHashCrypted = cse.lastHashCrypted;
                         outc = sd.GetEncoded();
@@ -626,7 +624,7 @@ namespace Org.Melrotor.MelrotorSign.API_Firma.Crypto
                 }
 
                 //Error and cancelation checking
-                if ((ResultDetailed.Result) myrd == ResultDetailed.Result.FAIL)
+                if (myrd == ResultDetailed.Result.FAIL)
                 {
                     sign.change_status(data.FileName, status.ERROR, myrd.info);
 
